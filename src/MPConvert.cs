@@ -226,6 +226,7 @@ class MPConvert : Form
         clubNumberText.Location = new System.Drawing.Point(leftMargin2, midMargin + vert_inc*2);
         clubNumberText.Size = new System.Drawing.Size(100, 20);
         clubNumberText.Enabled = false;
+        clubNumberText.Visible = false;
 
         // label for changes made to club detaile
         InfoChangeLabel.Parent = this;
@@ -376,7 +377,7 @@ class MPConvert : Form
                             // The percentage is kept as hundredths in an int, and any further
                             // decimals are truncated. 57.43 is stored as 5743, so ties compare
                             // exactly.
-                            pairScore[numberOfPairs] = (int)(Convert.ToDouble(ExtractData(record)) * 100d);
+                            pairScore[numberOfPairs] = (int)(Convert.ToDecimal(ExtractData(record)) * 100m);
                         }
                         if (record.Contains("<PLAYER"))
                         {
@@ -501,7 +502,7 @@ class MPConvert : Form
         }
         // Pairs tied with the last scoring rank, but sitting below it, are given the 6 minimum
         // rather than the 0 they would otherwise keep.
-        i = maxRank;
+        i = maxRank - 1;
         while (pairScore[i + 1] == pairScore[i])
         {
             pairMPAward[i + 1] = 6;       // allocate 6 to any reduced top score pair
