@@ -541,6 +541,7 @@ class MPConvert : Form
         try
         {
             playerDataOk = true;
+            pData.Clear();    // drop any entries left by an earlier load that failed partway
             string record;
             while ((record = playerData.ReadLine()) != null)
             {
@@ -550,8 +551,6 @@ class MPConvert : Form
                 int ind = record.IndexOf(",");
                 pKey = record.Substring(0, ind);
                 pValue = record.Substring(ind + 1);
-                // pData is not cleared before loading, so its entries carry over from any earlier
-                // successful load.
                 pData.Add(pKey, pValue);  // include Player in dictionary
                 noOfPlayersLoaded++;
             }
@@ -611,9 +610,11 @@ class MPConvert : Form
         // attempt to create next file name
 
         string monthIs = months[Convert.ToInt32(eventDate.Substring(3, 2))];
-        // The upload name is year, month abbreviation, day, then the club name between "!" marks.
+        // The upload name is year, month abbreviation, day, then the club name between "!" marks,
+        // with any character not allowed in a file name replaced by "_".
         // An existing file with the same name is overwritten.
-        newFileName = eventDate.Substring(6, 4) + monthIs + eventDate.Substring(0, 2) + "!" + clubName + "!";
+        newFileName = string.Join("_", (eventDate.Substring(6, 4) + monthIs + eventDate.Substring(0, 2) + "!" + clubName + "!")
+            .Split(Path.GetInvalidFileNameChars()));
         string textFileName = eventDate.Substring(6, 4) + monthIs + eventDate.Substring(0, 2) + " Scoresheet";
         string newCompleteFileName = dirPath + "\\" + newFileName + ".xml";
         string textCompleteFileName = dirPath + "\\" + textFileName + ".txt";
@@ -630,7 +631,7 @@ class MPConvert : Form
         writeXML.WriteLine("<!DOCTYPE USEBIO SYSTEM \"usebio_v1_2.dtd\">");
         writeXML.WriteLine("<USEBIO Version=\"1.2\">");
         writeXML.WriteLine("<CLUB>");
-        writeXML.WriteLine("<CLUB_NAME>" + clubName + "</CLUB_NAME>");
+        writeXML.WriteLine("<CLUB_NAME>" + System.Security.SecurityElement.Escape(clubName) + "</CLUB_NAME>");
         writeXML.WriteLine("<CLUB_ID_NUMBER>" + clubNumber + "</CLUB_ID_NUMBER>");
         writeXML.WriteLine("</CLUB>");
         writeXML.WriteLine("<EVENT EVENT_TYPE=\"MP_PAIRS\">");
@@ -720,7 +721,7 @@ class MPConvert : Form
                                             // An empty id is written as 999999 rather than leaving
                                             // the element blank.
                                             if (wbuNo == "") wbuNo = "999999";
-                                            writeXML.WriteLine("<PLAYER_NAME>" + firstLast + "</PLAYER_NAME>");
+                                            writeXML.WriteLine("<PLAYER_NAME>" + System.Security.SecurityElement.Escape(firstLast) + "</PLAYER_NAME>");
                                             writeXML.WriteLine("<NATIONAL_ID_NUMBER>" + wbuNo + "</NATIONAL_ID_NUMBER>");
                                             // if first time thru assemble username (with &) and fullname for text scoresheet.
                                             if (count == 0)
@@ -792,8 +793,8 @@ class MPConvert : Form
             System.Windows.Forms.MessageBox.Show(a.Message);
             writeXML.Close();
             scoreSheet.Close();
-            // After a failure while writing, the whole form closes. txtFile is left unclosed on
-            // this path.
+            txtFile.Close();
+            // After a failure while writing, the whole form closes.
             Close();
         }
         xmlFileLabel.Visible = true;

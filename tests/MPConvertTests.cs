@@ -152,6 +152,11 @@ public class MPConvertTests : IDisposable
         Click("Load");
         Assert.Contains("This is not a Player.csv File", seen[1]);
         Assert.True(Shown("Select the player data file").Visible && Shown("Load").Enabled);
+        // the corrected file then loads, with nothing left over from the failed one
+        File.WriteAllLines(PathOf("players.csv"), new[] { "u1a,Ann Smith,1001" });
+        answers.Enqueue(Open(PathOf("players.csv")));
+        Click("Load");
+        Assert.True(Shown("1 Players loaded").Visible);
     }
 
     [Fact]
