@@ -16,7 +16,7 @@ class MPConvert : Form
     private TextBox clubNameText = new TextBox();
     private TextBox clubNumberText = new TextBox();
     private TextBox eventNameText = new TextBox();
-    private Label InfoChangeLabel = new Label();
+    private Label infoChangeLabel = new Label();
     private Button yesButton = new Button();
     private Button noButton = new Button();
     private Button saveButton = new Button();
@@ -66,7 +66,7 @@ class MPConvert : Form
         clubNumberLabel.Visible = true;
         clubNumberText.Text = clubNumber;
         clubNumberText.Visible = true;
-        InfoChangeLabel.Visible = true;  // yes No selection for accuracy of details
+        infoChangeLabel.Visible = true;  // yes No selection for accuracy of details
         yesButton.Visible = true;
         yesButton.Enabled = true;        // allows correctness selection
         noButton.Visible = true;
@@ -84,7 +84,7 @@ class MPConvert : Form
         noButton.Enabled = false;
         saveButton.Visible = false;
         saveButton.Enabled = false;
-        InfoChangeLabel.Visible = false;
+        infoChangeLabel.Visible = false;
         gameLabel.Visible = true;      // allow a game file to be loaded
         gameLoadButton.Visible = true;
         gameLoadButton.Enabled = true;
@@ -123,7 +123,7 @@ class MPConvert : Form
         ReadGameFile();
     }
 
-    public void quitClick(object obj, EventArgs args)
+    public void QuitClick(object obj, EventArgs args)
     {
         this.Close();
     }
@@ -173,7 +173,7 @@ class MPConvert : Form
         CenterToScreen();
         this.Text = "Convert StepBridge USEBIO to WBU-MP format";
         int leftMargin = 30;    // running form dimensions
-        int midMargin = 30;
+        int topMargin = 30;
         int leftMargin2 = 150;
         int vert_inc = 40;
         System.Drawing.Font userFont = new System.Drawing.Font("Areal Black", 11);  // standard usere font     
@@ -182,14 +182,14 @@ class MPConvert : Form
         playersLabel.Parent = this;
         playersLabel.Font = userFont;
         playersLabel.Text = "Select the player data file";
-        playersLabel.Location = new System.Drawing.Point(leftMargin, midMargin);
+        playersLabel.Location = new System.Drawing.Point(leftMargin, topMargin);
         playersLabel.AutoSize = true;
 
         // Button to run the read and conversion
         playersButton.Parent = this;
         playersButton.Font = userFont;
         playersButton.Text = "Load";
-        playersButton.Location = new System.Drawing.Point(250, midMargin);
+        playersButton.Location = new System.Drawing.Point(250, topMargin);
         playersButton.Size = new System.Drawing.Size(50, 25);
         playersButton.Enabled = true;
         playersButton.Click += new EventHandler(PlayerDataClick);
@@ -198,7 +198,7 @@ class MPConvert : Form
         clubNameLabel.Parent = this;
         clubNameLabel.Font = userFont;
         clubNameLabel.Text = "Club Name -";
-        clubNameLabel.Location = new System.Drawing.Point(leftMargin, midMargin + vert_inc);
+        clubNameLabel.Location = new System.Drawing.Point(leftMargin, topMargin + vert_inc);
         clubNameLabel.AutoSize = true;
         clubNameLabel.Visible = false;
 
@@ -206,7 +206,7 @@ class MPConvert : Form
         clubNameText.Parent = this;
         clubNameText.Font = userFont;
         clubNameText.Text = "";
-        clubNameText.Location = new System.Drawing.Point(leftMargin2, midMargin + vert_inc);
+        clubNameText.Location = new System.Drawing.Point(leftMargin2, topMargin + vert_inc);
         clubNameText.Size = new System.Drawing.Size(250, 20);
         clubNameText.Enabled = false;
         clubNameText.Visible = false;
@@ -215,7 +215,7 @@ class MPConvert : Form
         clubNumberLabel.Parent = this;
         clubNumberLabel.Font = userFont;
         clubNumberLabel.Text = "Club Number -";
-        clubNumberLabel.Location = new System.Drawing.Point(leftMargin, midMargin + vert_inc*2);
+        clubNumberLabel.Location = new System.Drawing.Point(leftMargin, topMargin + vert_inc*2);
         clubNumberLabel.AutoSize = true;
         clubNumberLabel.Visible = false;
 
@@ -223,25 +223,25 @@ class MPConvert : Form
         clubNumberText.Parent = this;
         clubNumberText.Font = userFont;
         clubNumberText.Text = "";
-        clubNumberText.Location = new System.Drawing.Point(leftMargin2, midMargin + vert_inc*2);
+        clubNumberText.Location = new System.Drawing.Point(leftMargin2, topMargin + vert_inc*2);
         clubNumberText.Size = new System.Drawing.Size(100, 20);
         clubNumberText.Enabled = false;
         clubNumberText.Visible = false;
 
         // label for changes made to club detaile
-        InfoChangeLabel.Parent = this;
-        InfoChangeLabel.Font = userFont;                
-        InfoChangeLabel.Text = "Is the above information correct? -";
-        InfoChangeLabel.Location = new System.Drawing.Point(leftMargin, midMargin + vert_inc*4+3);
-        InfoChangeLabel.AutoSize = true;
-        InfoChangeLabel.Visible = false;
+        infoChangeLabel.Parent = this;
+        infoChangeLabel.Font = userFont;                
+        infoChangeLabel.Text = "Is the above information correct? -";
+        infoChangeLabel.Location = new System.Drawing.Point(leftMargin, topMargin + vert_inc*4+3);
+        infoChangeLabel.AutoSize = true;
+        infoChangeLabel.Visible = false;
         
         // button to input club details are correct
 
         yesButton.Parent = this;
         yesButton.Font = userFont;
         yesButton.Text = "YES";
-        yesButton.Location = new System.Drawing.Point(leftMargin + 240, midMargin + vert_inc*4);
+        yesButton.Location = new System.Drawing.Point(leftMargin + 240, topMargin + vert_inc*4);
         yesButton.Size = new System.Drawing.Size(60, 25);
         yesButton.Enabled = false;
         yesButton.Visible = false;
@@ -251,7 +251,7 @@ class MPConvert : Form
         noButton.Parent = this;
         noButton.Font = userFont;
         noButton.Text = "NO";
-        noButton.Location = new System.Drawing.Point(leftMargin + 310, midMargin + vert_inc*4);
+        noButton.Location = new System.Drawing.Point(leftMargin + 310, topMargin + vert_inc*4);
         noButton.Size = new System.Drawing.Size(60, 25);
         noButton.Enabled = false;
         noButton.Visible = false;
@@ -262,7 +262,7 @@ class MPConvert : Form
         saveButton.Parent = this;
         saveButton.Font = userFont;
         saveButton.Text = "SAVE";
-        saveButton.Location = new System.Drawing.Point(leftMargin + 270, midMargin + vert_inc*4);
+        saveButton.Location = new System.Drawing.Point(leftMargin + 270, topMargin + vert_inc*4);
         saveButton.Size = new System.Drawing.Size(100, 25);
         saveButton.Enabled = false;
         saveButton.Visible = false;
@@ -273,14 +273,14 @@ class MPConvert : Form
         gameLabel.Parent = this;
         gameLabel.Font = userFont;
         gameLabel.Text = "Select StepBridge [usebio] file -";
-        gameLabel.Location = new System.Drawing.Point(leftMargin, midMargin + vert_inc*5+3);
+        gameLabel.Location = new System.Drawing.Point(leftMargin, topMargin + vert_inc*5+3);
         gameLabel.AutoSize = true;
         gameLabel.Visible = false;
 
         gameLoadButton.Parent = this;
         gameLoadButton.Font = userFont;
         gameLoadButton.Text = "Load";
-        gameLoadButton.Location = new System.Drawing.Point(leftMargin + 220, midMargin + vert_inc*5);
+        gameLoadButton.Location = new System.Drawing.Point(leftMargin + 220, topMargin + vert_inc*5);
         gameLoadButton.Size = new System.Drawing.Size(50, 25);
         gameLoadButton.Enabled = false;
         gameLoadButton.Visible = false;
@@ -290,14 +290,14 @@ class MPConvert : Form
         xmlFileLabel.Parent = this;
         xmlFileLabel.Font = userFont;
         xmlFileLabel.Text = "";
-        xmlFileLabel.Location = new System.Drawing.Point(leftMargin, midMargin + vert_inc*6);
+        xmlFileLabel.Location = new System.Drawing.Point(leftMargin, topMargin + vert_inc*6);
         xmlFileLabel.AutoSize = true;
         xmlFileLabel.Visible = false;
         // label to show name of text result file created from usebio file
         printFileLabel.Parent = this;
         printFileLabel.Font = userFont;
         printFileLabel.Text = "";
-        printFileLabel.Location = new System.Drawing.Point(leftMargin, midMargin + vert_inc*7);
+        printFileLabel.Location = new System.Drawing.Point(leftMargin, topMargin + vert_inc*7);
         printFileLabel.AutoSize = true;
         printFileLabel.Visible = false;
 
@@ -305,11 +305,11 @@ class MPConvert : Form
         quitButton.Parent = this;
         quitButton.Font = userFont;
         quitButton.Text = "QUIT";
-        quitButton.Location = new System.Drawing.Point(leftMargin2, midMargin + vert_inc*8+5);
+        quitButton.Location = new System.Drawing.Point(leftMargin2, topMargin + vert_inc*8+5);
         quitButton.Size = new System.Drawing.Size(100, 30);
         quitButton.Enabled = true;
         quitButton.Visible = true;
-        quitButton.Click += new EventHandler(quitClick);
+        quitButton.Click += new EventHandler(QuitClick);
     }
 
     /// <summary>
@@ -875,26 +875,26 @@ class PlayerDialogBox : Form
             System.Drawing.Font userFont = new System.Drawing.Font("Areal Black", 11);// standard usere font  
             int leftMargin = 80;
 
-            Label diaLabel1 = new Label();
-            diaLabel1.Parent = this;
-            diaLabel1.Font = userFont;
-            diaLabel1.AutoSize = true;
-            diaLabel1.Location = new System.Drawing.Point(leftMargin, 30);
-            diaLabel1.Text = "Enter details for the username";
+            Label diaHeadingLabel = new Label();
+            diaHeadingLabel.Parent = this;
+            diaHeadingLabel.Font = userFont;
+            diaHeadingLabel.AutoSize = true;
+            diaHeadingLabel.Location = new System.Drawing.Point(leftMargin, 30);
+            diaHeadingLabel.Text = "Enter details for the username";
 
-            Label diaLabel2 = new Label();
-            diaLabel2.Parent = this;
-            diaLabel2.Font = userFont;
-            diaLabel2.AutoSize = true;
-            diaLabel2.Location = new System.Drawing.Point(leftMargin, 55);
-            diaLabel2.Text = diaUserName;
+            Label diaUserNameLabel = new Label();
+            diaUserNameLabel.Parent = this;
+            diaUserNameLabel.Font = userFont;
+            diaUserNameLabel.AutoSize = true;
+            diaUserNameLabel.Location = new System.Drawing.Point(leftMargin, 55);
+            diaUserNameLabel.Text = diaUserName;
 
-            Label diaLabel3 = new Label();
-            diaLabel3.Parent = this;
-            diaLabel3.Font = userFont;
-            diaLabel3.AutoSize = true;
-            diaLabel3.Location = new System.Drawing.Point(leftMargin, 85);
-            diaLabel3.Text = "Enter First name";
+            Label diaFirstNameLabel = new Label();
+            diaFirstNameLabel.Parent = this;
+            diaFirstNameLabel.Font = userFont;
+            diaFirstNameLabel.AutoSize = true;
+            diaFirstNameLabel.Location = new System.Drawing.Point(leftMargin, 85);
+            diaFirstNameLabel.Text = "Enter First name";
 
             TextBox firstNameTxt = new TextBox();
             firstNameTxt.Parent = this;
@@ -905,12 +905,12 @@ class PlayerDialogBox : Form
             // Starts empty. The real values are taken when OK is clicked.
             diaFirstName = firstNameTxt.Text;
 
-            Label diaLabel4 = new Label();
-            diaLabel4.Parent = this;
-            diaLabel4.Font = userFont;
-            diaLabel4.AutoSize = true;
-            diaLabel4.Location = new System.Drawing.Point(leftMargin, 150);
-            diaLabel4.Text = "Enter Last name";
+            Label diaLastNameLabel = new Label();
+            diaLastNameLabel.Parent = this;
+            diaLastNameLabel.Font = userFont;
+            diaLastNameLabel.AutoSize = true;
+            diaLastNameLabel.Location = new System.Drawing.Point(leftMargin, 150);
+            diaLastNameLabel.Text = "Enter Last name";
 
             TextBox lastNameTxt = new TextBox();
             lastNameTxt.Parent = this;
@@ -920,12 +920,12 @@ class PlayerDialogBox : Form
             lastNameTxt.Size = new System.Drawing.Size(110, 25);
             diaLastName = lastNameTxt.Text;
 
-            Label diaLabel5 = new Label();
-            diaLabel5.Parent = this;
-            diaLabel5.Font = userFont;
-            diaLabel5.AutoSize = true;
-            diaLabel5.Location = new System.Drawing.Point(leftMargin, 210);
-            diaLabel5.Text = "Enter National ID Number";
+            Label diaNationalIdLabel = new Label();
+            diaNationalIdLabel.Parent = this;
+            diaNationalIdLabel.Font = userFont;
+            diaNationalIdLabel.AutoSize = true;
+            diaNationalIdLabel.Location = new System.Drawing.Point(leftMargin, 210);
+            diaNationalIdLabel.Text = "Enter National ID Number";
 
             TextBox nationalIdTxt = new TextBox();
             nationalIdTxt.Parent = this;
