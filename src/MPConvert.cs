@@ -361,9 +361,9 @@ class MPConvert : Form
             {
                 if (record.Contains("<PAIR>"))
                 {
-                    int ind = 0; ;
-                    bool quit = true;
-                    while (quit)
+                    int ind = 0;
+                    bool inPair = true;
+                    while (inPair)
                     {
                         record = gameData.ReadLine();    // extract pair number, score and players names
                         if (record.Contains("<PAIR_NUMBER>"))
@@ -399,7 +399,7 @@ class MPConvert : Form
                         // for the text "/PAIR>".
                         if (record.Contains("/PAIR>"))
                         {
-                            quit = false;
+                            inPair = false;
                             numberOfPairs++;
                             // One row is always left unused at the end of the arrays, since
                             // CreateMPTable reads pairScore[i + 1]. The exception is caught below,
@@ -456,20 +456,20 @@ class MPConvert : Form
         // Two-step lookup: the table count selects an index into topAwardValue. For example, 8
         // pairs gives 4 tables, noOfTablesValue[4] is 2, and topAwardValue[2] is 18.
         int topAward = topAwardValue[noOfTablesValue[numberOfTables]];
-        int mpsOfered = 0;
+        int mpsOffered = 0;
         // Each pass steps down by 6 in total (2 here and 4 in the body). A top award of 18 fills
-        // 18, 12 and 6, so mpsOfered becomes 3 and only those top three ranks start with points.
+        // 18, 12 and 6, so mpsOffered becomes 3 and only those top three ranks start with points.
         for (int mp = topAward; mp > 0; mp = mp - 2)
         {
-            pairMPAward[mpsOfered++] = mp;             // Create an even number of MPS in Master Point table
+            pairMPAward[mpsOffered++] = mp;             // Create an even number of MPS in Master Point table
             mp = mp - 4;
         }
         // Ranks at or beyond maxRank keep the 0 that ReadGameFile set. A pair with 0 points gets
         // no MASTER_POINTS block and an empty MPs column.
-        int maxRank = mpsOfered;
+        int maxRank = mpsOffered;
         // Handle ties by allocating the average of the number of masterpoints
         int startRank = 0;
-        int numberOfties = 0;
+        int numberOfTies = 0;
         int scoreAward = 0;
         int i;
         // Neighbouring entries are compared in the order the pairs were read from the file, so
@@ -479,7 +479,7 @@ class MPConvert : Form
             if (pairScore[i] == pairScore[i + 1])
             {
                 startRank = i;
-                numberOfties = 2;
+                numberOfTies = 2;
                 // A tie run shares the sum of its ranks' points equally. For 18 and 12 this gives
                 // 30 / 2 = 15 each. Integer division drops any remainder, so 12 + 6 + 0 over three
                 // pairs gives 6 each.
@@ -487,13 +487,13 @@ class MPConvert : Form
                 i++;
                 while ((pairScore[i] == pairScore[i + 1]) & (i < maxRank))   // 2 ties at least
                 {
-                    numberOfties++;
+                    numberOfTies++;
                     scoreAward = scoreAward + pairMPAward[i + 1];
                     i++;
                 }
-                for (int aw = startRank; aw < (startRank + numberOfties); aw++)
+                for (int aw = startRank; aw < (startRank + numberOfTies); aw++)
                 {
-                    pairMPAward[aw] = scoreAward / numberOfties;      // Handle ties
+                    pairMPAward[aw] = scoreAward / numberOfTies;      // Handle ties
                     // Any pair inside a tie run that reaches a scoring rank is raised to at least
                     // 6.
                     if (pairMPAward[aw] < 6) pairMPAward[aw] = 6;    // minimum award is 6
