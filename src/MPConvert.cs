@@ -619,7 +619,7 @@ class MPConvert : Form
         string newCompleteFileName = dirPath + "\\" + newFileName + ".xml";
         string textCompleteFileName = dirPath + "\\" + textFileName + ".txt";
         StreamWriter writeXML = new StreamWriter(newCompleteFileName); // create file (or overwrite)
-        StreamReader scoreSheet = new StreamReader(gameDataFile);
+        StreamReader gameData = new StreamReader(gameDataFile);
         StreamWriter txtFile = new StreamWriter(textCompleteFileName);
 
         //Write out header information viz eventdescription - date - typeContest - fieldsize - swissnumber
@@ -649,7 +649,7 @@ class MPConvert : Form
         try
         {
             string record;
-            while ((record = scoreSheet.ReadLine()) != null)
+            while ((record = gameData.ReadLine()) != null)
             {
                 // Only the PARTICIPANTS section is copied across. Each pair is re-emitted with
                 // master points added and player names replaced.
@@ -660,25 +660,24 @@ class MPConvert : Form
                     // pairMPAward[pairPosition] lines up with this PAIR block.
                     int pairPosition = 0;
                     int place = 1;
-                    int percentages = 0;
-                    bool stop = true;
-                    while (stop)
+                    int previousScore = 0;
+                    bool inParticipants = true;
+                    while (inParticipants)
                     {
-                        record = scoreSheet.ReadLine();   // loop round getting records in order defined in SBU Documentation
+                        record = gameData.ReadLine();   // loop round getting records in order defined in SBU Documentation
                         if (record.Contains("<PAIR>"))
                         {
                             int count = 0;
-                            string wbu_null = "";    // index to process second user name
-                            string name_null = "";
+                            string pairUserNames = "";    // user names of the pair, joined by " & "
+                            string pairRealNames = "";
                             writeXML.WriteLine();
                             writeXML.WriteLine(Squeeze(record));
                             bool go = true;
                             while (go)
                             {
-                                record = scoreSheet.ReadLine();    //extract pair number, pair percent and MP award
+                                record = gameData.ReadLine();    //extract pair number, pair percent and MP award
                                 if (record.Contains("<PAIR_NUMBER>"))    //create master points
                                 {
-                                    int pNumber = (Convert.ToInt32(ExtractData(record)));
                                     writeXML.WriteLine(Squeeze(record));
                                     // Points are written straight after PAIR_NUMBER, and only for
                                     // pairs that earned some.
@@ -707,17 +706,17 @@ class MPConvert : Form
                                     bool wait = true;
                                     while (wait)
                                     {
-                                        record = scoreSheet.ReadLine();             // retrieve full name associated with username and wbu no.
+                                        record = gameData.ReadLine();             // retrieve full name associated with username and wbu no.
                                         if (record.Contains("<PLAYER_NAME>"))
                                         {
-                                            string nametoUse = ConvertName(record); // name and wbu number
+                                            string nameToUse = ConvertName(record); // name and wbu number
                                             string firstLast; string wbuNo;
-                                            // nametoUse holds "name,id". Everything before the
+                                            // nameToUse holds "name,id". Everything before the
                                             // first comma becomes the player name, and the rest
                                             // becomes the national id.
-                                            int posn = nametoUse.IndexOf(",");
-                                            firstLast = nametoUse.Substring(0, posn);   // replace Player_name in USEBIO
-                                            wbuNo = nametoUse.Substring(posn + 1);
+                                            int posn = nameToUse.IndexOf(",");
+                                            firstLast = nameToUse.Substring(0, posn);   // replace Player_name in USEBIO
+                                            wbuNo = nameToUse.Substring(posn + 1);
                                             // An empty id is written as 999999 rather than leaving
                                             // the element blank.
                                             if (wbuNo == "") wbuNo = "999999";
@@ -726,24 +725,24 @@ class MPConvert : Form
                                             // if first time thru assemble username (with &) and fullname for text scoresheet.
                                             if (count == 0)
                                             {
-                                                wbu_null = ExtractData(record);
-                                                name_null = firstLast;
+                                                pairUserNames = ExtractData(record);
+                                                pairRealNames = firstLast;
                                             }
                                             else
                                             {
-                                                wbu_null = wbu_null + " & " + ExtractData(record); // twin username
-                                                name_null = name_null + " & " + firstLast;     // twin name
+                                                pairUserNames = pairUserNames + " & " + ExtractData(record); // twin username
+                                                pairRealNames = pairRealNames + " & " + firstLast;     // twin name
                                                 // Places change only when a pair's score differs
                                                 // from the one above, so tied pairs share the
                                                 // earlier place number. With scores 5800, 5650,
                                                 // 5650, the places are 1, 2, 2.
                                                 string mpAll = "";
                                                 if (pairMPAward[pairPosition] > 0) mpAll = pairMPAward[pairPosition].ToString();
-                                                if (pairScore[pairPosition] != percentages) place = pairPosition + 1;  // tied place
-                                                percentages = pairScore[pairPosition];
+                                                if (pairScore[pairPosition] != previousScore) place = pairPosition + 1;  // tied place
+                                                previousScore = pairScore[pairPosition];
                                                 txtFile.WriteLine("{0,3}{1,4}  {2:F2}{3,4}  {4,-20}{5,-38}",
                                                     place, pairNumber[pairPosition],
-                                                    pairScore[pairPosition]/100d, mpAll, wbu_null, name_null);
+                                                    pairScore[pairPosition]/100d, mpAll, pairUserNames, pairRealNames);
                                             }
                                             count++;
                                         }
@@ -769,7 +768,7 @@ class MPConvert : Form
                         { 
                             writeXML.WriteLine();
                             writeXML.WriteLine(Squeeze(record));
-                            stop = false;
+                            inParticipants = false;
                         }
                     }
 
@@ -779,7 +778,7 @@ class MPConvert : Form
             writeXML.WriteLine("</EVENT>");
             writeXML.WriteLine("</USEBIO>");
             writeXML.Close();
-            scoreSheet.Close();
+            gameData.Close();
             txtFile.WriteLine();
             txtFile.WriteLine();
             txtFile.WriteLine("Please note: if you have any problem with this software, please email me at");
@@ -792,7 +791,7 @@ class MPConvert : Form
         {
             System.Windows.Forms.MessageBox.Show(a.Message);
             writeXML.Close();
-            scoreSheet.Close();
+            gameData.Close();
             txtFile.Close();
             // After a failure while writing, the whole form closes.
             Close();
