@@ -143,7 +143,6 @@ class MPConvert : Form
         }
         catch (KeyNotFoundException)
         {
-            pValue = "";
             newPlayerFlag = true;           // new player found - if required write player data file
             // open dialog box to inform as to new player found 
             // obtain first and last name along with wbu number
@@ -838,11 +837,9 @@ class MPConvert : Form
     {
 
         StreamWriter playerWrite = new StreamWriter(playerDataFile);
-        string key;
         foreach (KeyValuePair<string, string> kvp in pData)
         {
-            key = kvp.Key + "," + kvp.Value;
-            playerWrite.WriteLine(key);
+            playerWrite.WriteLine(kvp.Key + "," + kvp.Value);
         }
         playerWrite.Close();
     }
